@@ -1,3 +1,5 @@
+using System.Text.Json.Nodes;
+
 namespace splg
 {
 public enum CatalogType { CHOP, ICD, AD }
