@@ -190,6 +190,7 @@ public class GrouperTests
         Assert.Equal("G1:MFZ:0.5 G2:MFZ:0.5", result.GetMFZOString());
         Assert.Equal("G1:MFZ:1 G2:MFZ:0", grouper.Group(Fall("b F1", "op G1,1,1", "op G2,2,0")).GetMFZOString());
         Assert.Equal("G1:MFZ:1 G2:MFZ:0", grouper.Group(Fall("b F1", "op G2,2,0", "op G1,1,1")).GetMFZOString());
+        Assert.Equal("G1:MFZ:0 G2:MFZ:1", grouper.Group(Fall("b F1", "op G1,1,0", "op G2,2,1")).GetMFZOString());
         Assert.Equal("G1:MFZ:1", grouper.Group(Fall("b F1", "op G1,1,1", "op G1,2,1")).GetMFZOString());
         result = grouper.Group(Fall("b B1,1", "op G1,1,1", "b B1,2"));
         Assert.Empty(result.mfzs);

@@ -976,14 +976,14 @@ namespace splg
         }
 
         /// <summary>
-        /// Points for the primary slot by approval: neither gives 0, exactly one approved gives 1,
-        /// both give 0.5. In the last case the credit is split.
+        /// Points for the primary slot: 1 only if slot 1 alone is approved, 0.5 if both are, else
+        /// 0. In the last case the credit is split.
         /// </summary>
         private double GetPunkte1(bool z1, bool z2)
         {
             if (!z1 && !z2) return 0;
             else if (z1 && !z2) return 1;
-            else if (!z1 & z2) return 1;
+            else if (!z1 & z2) return 0;
             else if (z1 & z2) return 0.5;
             else return 0;
         }
