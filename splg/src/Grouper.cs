@@ -1011,8 +1011,7 @@ namespace splg
 
             try
             {
-                DateTime d = DateTime.ParseExact(date, "yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture);
-                return d;
+                return DateTime.ParseExact(date, "yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture);
             }
             catch(Exception e)
             {
@@ -1210,16 +1209,16 @@ namespace splg
                         }
                         if (!splgtriggered) continue;
 
-                        bool haslaforeachpart = false;
+                        bool hasAnyLA = false;
                         foreach (var s in splgs)
                         {
                             if (HasLA(f, s))
                             {
-                                haslaforeachpart = true;
+                                hasAnyLA = true;
                                 break;
                             }
                         }
-                        if (!haslaforeachpart)
+                        if (!hasAnyLA)
                         {
                             episodeChopCodes.Add(behandlung.code);
                             episode.Add(bew.beginn + "-" + bew.ende + " @ " + bew.burnr);
@@ -1249,16 +1248,16 @@ namespace splg
                         }
                         if (!splgtriggered) continue;
 
-                        bool haslaforeachpart = false;
+                        bool hasAnyLA = false;
                         foreach (var s in splgs)
                         {
                             if (HasLA(f, s))
                             {
-                                haslaforeachpart = true;
+                                hasAnyLA = true;
                                 break;
                             }
                         }
-                        if (!haslaforeachpart)
+                        if (!hasAnyLA)
                         {
                             episodeChopCodes.Add(diagnose.code);
                             episode.Add(bew.beginn + "-" + bew.ende + " @ " + bew.burnr);
@@ -1294,16 +1293,16 @@ namespace splg
                                 }
                                 if (!splgtriggered) continue;
 
-                                bool haslaforeachpart = false;
+                                bool hasAnyLA = false;
                                 foreach (var s in splgs)
                                 {
                                     if (HasLA(f, s))
                                     {
-                                        haslaforeachpart = true;
+                                        hasAnyLA = true;
                                         break;
                                     }
                                 }
-                                if (!haslaforeachpart)
+                                if (!hasAnyLA)
                                 {
                                     episodeChopCodes.Add(adcode);
                                     episode.Add(bew.beginn + "-" + bew.ende + " @ " + bew.burnr);
@@ -1319,8 +1318,8 @@ namespace splg
                         foreach (var code in codes["AD_" + adcode])
                         {
                             if(code.group?.rule?.splg?.name != result.splg_raw) continue;
-                            int age = ParseGGW(fall, result);
-                            if (code.min_value <= age && age < code.max_value)
+                            int value = ParseGGW(fall, result);
+                            if (code.min_value <= value && value < code.max_value)
                             {
                                 var splgs = GetSPLGsForCodeWithoutQuer(CatalogType.AD, adcode);
                                 if (splgs.Count == 0) continue;
@@ -1341,16 +1340,16 @@ namespace splg
                                 }
                                 if (!splgtriggered) continue;
 
-                                bool haslaforeachpart = false;
+                                bool hasAnyLA = false;
                                 foreach (var s in splgs)
                                 {
                                     if (HasLA(f, s))
                                     {
-                                        haslaforeachpart = true;
+                                        hasAnyLA = true;
                                         break;
                                     }
                                 }
-                                if (!haslaforeachpart)
+                                if (!hasAnyLA)
                                 {
                                     episodeChopCodes.Add(adcode);
                                     episode.Add(bew.beginn + "-" + bew.ende + " @ " + bew.burnr);
@@ -1366,8 +1365,8 @@ namespace splg
                         foreach (var code in codes["AD_" + adcode])
                         {
                             if(code.group?.rule?.splg?.name != result.splg_raw) continue;
-                            int age = ParseDMB(fall, result);
-                            if (code.min_value <= age && age < code.max_value)
+                            int value = ParseDMB(fall, result);
+                            if (code.min_value <= value && value < code.max_value)
                             {
                                 var splgs = GetSPLGsForCodeWithoutQuer(CatalogType.AD, adcode);
                                 if (splgs.Count == 0) continue;
@@ -1388,16 +1387,16 @@ namespace splg
                                 }
                                 if (!splgtriggered) continue;
 
-                                bool haslaforeachpart = false;
+                                bool hasAnyLA = false;
                                 foreach (var s in splgs)
                                 {
                                     if (HasLA(f, s))
                                     {
-                                        haslaforeachpart = true;
+                                        hasAnyLA = true;
                                         break;
                                     }
                                 }
-                                if (!haslaforeachpart)
+                                if (!hasAnyLA)
                                 {
                                     episodeChopCodes.Add(adcode);
                                     episode.Add(bew.beginn + "-" + bew.ende + " @ " + bew.burnr);
@@ -1435,16 +1434,16 @@ namespace splg
                                 }
                                 if (!splgtriggered) continue;
 
-                                bool haslaforeachpart = false;
+                                bool hasAnyLA = false;
                                 foreach (var s in splgs)
                                 {
                                     if (HasLA(f, s))
                                     {
-                                        haslaforeachpart = true;
+                                        hasAnyLA = true;
                                         break;
                                     }
                                 }
-                                if (!haslaforeachpart)
+                                if (!hasAnyLA)
                                 {
                                     episodeChopCodes.Add(adcode);
                                     episode.Add(bew.beginn + "-" + bew.ende + " @ " + bew.burnr);
@@ -1482,16 +1481,16 @@ namespace splg
                                 }
                                 if (!splgtriggered) continue;
 
-                                bool haslaforeachpart = false;
+                                bool hasAnyLA = false;
                                 foreach (var s in splgs)
                                 {
                                     if (HasLA(f, s))
                                     {
-                                        haslaforeachpart = true;
+                                        hasAnyLA = true;
                                         break;
                                     }
                                 }
-                                if (!haslaforeachpart)
+                                if (!hasAnyLA)
                                 {
                                     episodeChopCodes.Add(adcode);
                                     episode.Add(bew.beginn + "-" + bew.ende + " @ " + bew.burnr);
@@ -1507,8 +1506,8 @@ namespace splg
                         foreach (var code in codes["AD_" + adcode])
                         {
                             if(code.group?.rule?.splg?.name != result.splg_raw) continue;
-                            int age = ParseFreiwilligkeit(fall, result);
-                            if (code.min_value <= age && age < code.max_value)
+                            int value = ParseFreiwilligkeit(fall, result);
+                            if (code.min_value <= value && value < code.max_value)
                             {
                                 var splgs = GetSPLGsForCodeWithoutQuer(CatalogType.AD, adcode);
                                 if (splgs.Count == 0) continue;
@@ -1529,16 +1528,16 @@ namespace splg
                                 }
                                 if (!splgtriggered) continue;
 
-                                bool haslaforeachpart = false;
+                                bool hasAnyLA = false;
                                 foreach (var s in splgs)
                                 {
                                     if (HasLA(f, s))
                                     {
-                                        haslaforeachpart = true;
+                                        hasAnyLA = true;
                                         break;
                                     }
                                 }
-                                if (!haslaforeachpart)
+                                if (!hasAnyLA)
                                 {
                                     episodeChopCodes.Add(adcode);
                                     episode.Add(bew.beginn + "-" + bew.ende + " @ " + bew.burnr);
@@ -1675,8 +1674,8 @@ namespace splg
                 foreach (var code in codes["AD_" + adcode])
                 {
                     if (code.group?.rule?.splg?.name != result.splg_raw) continue;
-                    int age = ParseGGW(fall, result);
-                    if (code.min_value <= age && age < code.max_value)
+                    int value = ParseGGW(fall, result);
+                    if (code.min_value <= value && value < code.max_value)
                     {
                         var splgs = GetSPLGsForCode(CatalogType.AD, adcode);
                         if (!splgs.Contains(result.splg_raw)) continue;
@@ -1706,8 +1705,8 @@ namespace splg
                 foreach (var code in codes["AD_" + adcode])
                 {
                     if (code.group?.rule?.splg?.name != result.splg_raw) continue;
-                    int age = ParseDMB(fall, result);
-                    if (code.min_value <= age && age < code.max_value)
+                    int value = ParseDMB(fall, result);
+                    if (code.min_value <= value && value < code.max_value)
                     {
                         var splgs = GetSPLGsForCode(CatalogType.AD, adcode);
                         if (!splgs.Contains(result.splg_raw)) continue;
@@ -1799,8 +1798,8 @@ namespace splg
                 foreach (var code in codes["AD_" + adcode])
                 {
                     if (code.group?.rule?.splg?.name != result.splg_raw) continue;
-                    int age = ParseFreiwilligkeit(fall, result);
-                    if (code.min_value <= age && age < code.max_value)
+                    int value = ParseFreiwilligkeit(fall, result);
+                    if (code.min_value <= value && value < code.max_value)
                     {
                         var splgs = GetSPLGsForCode(CatalogType.AD, adcode);
                         if (!splgs.Contains(result.splg_raw)) continue;
@@ -1935,8 +1934,8 @@ namespace splg
                 foreach (var code in codes["AD_" + adcode])
                 {
                     if (code.group?.rule?.splg?.name != result.splg_raw) continue;
-                    int age = ParseGGW(fall, result);
-                    if (code.min_value <= age && age < code.max_value)
+                    int value = ParseGGW(fall, result);
+                    if (code.min_value <= value && value < code.max_value)
                     {
                         var splgs = GetSPLGsForCode(CatalogType.AD, adcode);
                         if (!splgs.Contains(result.splg_raw)) continue;
@@ -1964,8 +1963,8 @@ namespace splg
                 foreach (var code in codes["AD_" + adcode])
                 {
                     if (code.group?.rule?.splg?.name != result.splg_raw) continue;
-                    int age = ParseDMB(fall, result);
-                    if (code.min_value <= age && age < code.max_value)
+                    int value = ParseDMB(fall, result);
+                    if (code.min_value <= value && value < code.max_value)
                     {
                         var splgs = GetSPLGsForCode(CatalogType.AD, adcode);
                         if (!splgs.Contains(result.splg_raw)) continue;
@@ -2051,8 +2050,8 @@ namespace splg
                 foreach (var code in codes["AD_" + adcode])
                 {
                     if (code.group?.rule?.splg?.name != result.splg_raw) continue;
-                    int age = ParseFreiwilligkeit(fall, result);
-                    if (code.min_value <= age && age < code.max_value)
+                    int value = ParseFreiwilligkeit(fall, result);
+                    if (code.min_value <= value && value < code.max_value)
                     {
                         var splgs = GetSPLGsForCode(CatalogType.AD, adcode);
                         if (!splgs.Contains(result.splg_raw)) continue;
@@ -2105,20 +2104,19 @@ namespace splg
 
                 if (splgs.Count == 1 && splgs.Contains("NLG")) continue;
 
-                bool haslaforall = true;
+                bool noneHasLA = true;
                 string s2 = "";
                 foreach (var s in splgs)
                 {
                     s2 = s;
                     if (HasLA(fall, s))
                     {
-                        haslaforall = false;
+                        noneHasLA = false;
                         s2 = "";
                         break;
                     }
                 }
-                // Despite the name, the flag is true when none of the code's SPLGs has a mandate.
-                if (haslaforall)
+                if (noneHasLA)
                 {
                     missingLACodes.Add(behandlung.code);
                     log.Add("40 The code " + behandlung.code + " triggers the SPLG " + result.splg + " with LA, but also the SPLG " + s2 + " without LA");
@@ -2174,8 +2172,8 @@ namespace splg
                 if (!codes.ContainsKey("AD_" + adcode)) continue;
                 foreach (var code in codes["AD_" + adcode])
                 {
-                    int age = ParseGGW(fall, result);
-                    if (code.min_value <= age && age < code.max_value)
+                    int value = ParseGGW(fall, result);
+                    if (code.min_value <= value && value < code.max_value)
                     {
                         var splgs = GetSPLGsForCode(CatalogType.AD, adcode);
                         if (splgs.Contains("BPM"))
@@ -2191,8 +2189,8 @@ namespace splg
                 if (!codes.ContainsKey("AD_" + adcode)) continue;
                 foreach (var code in codes["AD_" + adcode])
                 {
-                    int age = ParseDMB(fall, result);
-                    if (code.min_value <= age && age < code.max_value)
+                    int value = ParseDMB(fall, result);
+                    if (code.min_value <= value && value < code.max_value)
                     {
                         var splgs = GetSPLGsForCode(CatalogType.AD, adcode);
                         if (splgs.Contains("BPM"))
@@ -2242,8 +2240,8 @@ namespace splg
                 if (!codes.ContainsKey("AD_" + adcode)) continue;
                 foreach (var code in codes["AD_" + adcode])
                 {
-                    int age = ParseFreiwilligkeit(fall, result);
-                    if (code.min_value <= age && age < code.max_value)
+                    int value = ParseFreiwilligkeit(fall, result);
+                    if (code.min_value <= value && value < code.max_value)
                     {
                         var splgs = GetSPLGsForCode(CatalogType.AD, adcode);
                         if (splgs.Contains("BPM"))
@@ -2314,8 +2312,8 @@ namespace splg
                 if (!codes.ContainsKey("AD_" + adcode)) continue;
                 foreach (var code in codes["AD_" + adcode])
                 {
-                    int age = ParseGGW(fall, result);
-                    if (code.min_value <= age && age < code.max_value)
+                    int value = ParseGGW(fall, result);
+                    if (code.min_value <= value && value < code.max_value)
                     {
                         var splgs = GetSPLGsForCode(CatalogType.AD, adcode);
                         foreach (var spname in splgs)
@@ -2335,8 +2333,8 @@ namespace splg
                 if (!codes.ContainsKey("AD_" + adcode)) continue;
                 foreach (var code in codes["AD_" + adcode])
                 {
-                    int age = ParseDMB(fall, result);
-                    if (code.min_value <= age && age < code.max_value)
+                    int value = ParseDMB(fall, result);
+                    if (code.min_value <= value && value < code.max_value)
                     {
                         var splgs = GetSPLGsForCode(CatalogType.AD, adcode);
                         foreach (var spname in splgs)
@@ -2398,8 +2396,8 @@ namespace splg
                 if (!codes.ContainsKey("AD_" + adcode)) continue;
                 foreach (var code in codes["AD_" + adcode])
                 {
-                    int age = ParseFreiwilligkeit(fall, result);
-                    if (code.min_value <= age && age < code.max_value)
+                    int value = ParseFreiwilligkeit(fall, result);
+                    if (code.min_value <= value && value < code.max_value)
                     {
                         var splgs = GetSPLGsForCode(CatalogType.AD, adcode);
                         foreach (var spname in splgs)
@@ -2462,8 +2460,8 @@ namespace splg
                 foreach (var code in codes["AD_" + adcode])
                 {
                     if (code.group?.rule?.splg?.name != quer) continue;
-                    int age = ParseGGW(fall, result);
-                    if (code.min_value <= age && age < code.max_value)
+                    int value = ParseGGW(fall, result);
+                    if (code.min_value <= value && value < code.max_value)
                     {
                         var splgs = GetSPLGsForCodeOnlyQuer(CatalogType.AD, adcode);
                         if (splgs.Count == 0 || !splgs.Contains(quer)) continue;
@@ -2479,8 +2477,8 @@ namespace splg
                 foreach (var code in codes["AD_" + adcode])
                 {
                     if (code.group?.rule?.splg?.name != quer) continue;
-                    int age = ParseDMB(fall, result);
-                    if (code.min_value <= age && age < code.max_value)
+                    int value = ParseDMB(fall, result);
+                    if (code.min_value <= value && value < code.max_value)
                     {
                         var splgs = GetSPLGsForCodeOnlyQuer(CatalogType.AD, adcode);
                         if (splgs.Count == 0 || !splgs.Contains(quer)) continue;
@@ -2530,8 +2528,8 @@ namespace splg
                 foreach (var code in codes["AD_" + adcode])
                 {
                     if (code.group?.rule?.splg?.name != quer) continue;
-                    int age = ParseFreiwilligkeit(fall, result);
-                    if (code.min_value <= age && age < code.max_value)
+                    int value = ParseFreiwilligkeit(fall, result);
+                    if (code.min_value <= value && value < code.max_value)
                     {
                         var splgs = GetSPLGsForCodeOnlyQuer(CatalogType.AD, adcode);
                         if (splgs.Count == 0 || !splgs.Contains(quer)) continue;
@@ -2597,20 +2595,19 @@ namespace splg
             var rulesMap = CollectCodesGroupsRules(fall, result, new CodeFilterAll());
             var triggeredRules = GetTriggeredRules(rulesMap, agey, aged);
             var triggeredlgs = GetLGs(triggeredRules);
-            // Despite its name this holds the triggered SPLGs without quer ones.
-            var triggeredlgsQuer = GetLGsWithoutQuer(triggeredRules);
+            var triggeredlgsWithoutQuer = GetLGsWithoutQuer(triggeredRules);
 
             if(!HasLA(fall, result.splg))
             {
                 Check30(fall, result, lcstates);
                 Check10AlternateSPLG(fall, result, lcstates);
                 Check11AmbExt(fall, result, lcstates);
-                CheckEpisodes(fall, result, triggeredlgsQuer, false, lcstates);
+                CheckEpisodes(fall, result, triggeredlgsWithoutQuer, false, lcstates);
             }
             else
             {
-                Check40AlternateTriggerNoLA(fall, result, triggeredlgsQuer, lcstates);
-                CheckEpisodes(fall, result, triggeredlgsQuer, true, lcstates);
+                Check40AlternateTriggerNoLA(fall, result, triggeredlgsWithoutQuer, lcstates);
+                CheckEpisodes(fall, result, triggeredlgsWithoutQuer, true, lcstates);
             }
 
             // Elective-birth checks run only when the hospital holds BPE but not BPM.
@@ -2626,19 +2623,19 @@ namespace splg
             {
                 if(!HasLA(fall, quer))
                 {
-                    var x = GetCodesForQUER(fall, result, quer);
-                    if (x.Count > 0)
+                    var querCodes = GetCodesForQUER(fall, result, quer);
+                    if (querCodes.Count > 0)
                     {
                         if (!lcstates.ContainsKey(31))
                         {
-                            lcstates[31] = x;
+                            lcstates[31] = querCodes;
                         }
                         else
                         {
-                            var u = new SortedSet<string>();
-                            u.UnionWith(lcstates[31]);
-                            u.UnionWith(x);
-                            lcstates[31] = u;
+                            var union = new SortedSet<string>();
+                            union.UnionWith(lcstates[31]);
+                            union.UnionWith(querCodes);
+                            lcstates[31] = union;
                         }
                         log.Add("31 due to " + quer + ", Codes: " + AsString(lcstates[31]));
                         break;
@@ -2798,15 +2795,13 @@ namespace splg
                 var codes = lcstates[key];
                 if (key == result.lactrl)
                 {
-                    String s = String.Format(System.Globalization.CultureInfo.InvariantCulture,
-                        "{0,2}: {1}  selected", key, AsString(codes));
-                    log.Add(s);
+                    log.Add(String.Format(System.Globalization.CultureInfo.InvariantCulture,
+                        "{0,2}: {1}  selected", key, AsString(codes)));
                 }
                 else
                 {
-                    String s = String.Format(System.Globalization.CultureInfo.InvariantCulture,
-                        "{0,2}: {1}", key, AsString(codes));
-                    log.Add(s);
+                    log.Add(String.Format(System.Globalization.CultureInfo.InvariantCulture,
+                        "{0,2}: {1}", key, AsString(codes)));
                 }
             }
         }
@@ -2931,27 +2926,27 @@ namespace splg
                 }
                 else if (ad.StartsWith("GGW"))
                 {
-                    int age = ParseGGW(fall, result);
+                    int value = ParseGGW(fall, result);
                     var code = adcodes[ad];
-                    if (code.min_value <= age && age < code.max_value)
+                    if (code.min_value <= value && value < code.max_value)
                     {
                         ads.Add(ad);
                     }
                 }
                 else if (ad.StartsWith("DMB"))
                 {
-                    int age = ParseDMB(fall, result);
+                    int value = ParseDMB(fall, result);
                     var code = adcodes[ad];
-                    if (code.min_value <= age && age < code.max_value)
+                    if (code.min_value <= value && value < code.max_value)
                     {
                         ads.Add(ad);
                     }
                 }
                 else if (ad.StartsWith("Freiwilligkeit"))
                 {
-                    int age = ParseFreiwilligkeit(fall, result);
+                    int value = ParseFreiwilligkeit(fall, result);
                     var code = adcodes[ad];
-                    if (code.min_value <= age && age < code.max_value)
+                    if (code.min_value <= value && value < code.max_value)
                     {
                         ads.Add(ad);
                     }
@@ -3529,26 +3524,26 @@ namespace splg
 
         private int ParseGGW(Falldaten fall, Result result)
         {
-            int? age = ParseIntValue(fall.ggw);
+            int? value = ParseIntValue(fall.ggw);
 
-            if (age != null && (age < 250 || age > 20000))
+            if (value != null && (value < 250 || value > 20000))
             {
                 result.errorcode.Add(new ErrorCode("w", 14));
             }
 
-            return age ?? -1;
+            return value ?? -1;
         }
 
         private int ParseDMB(Falldaten fall, Result result)
         {
-            int? age = ParseIntValue(fall.dmb);
+            int? value = ParseIntValue(fall.dmb);
 
-            if (age != null && (age < 0 || age > 10000))
+            if (value != null && (value < 0 || value > 10000))
             {
                 result.errorcode.Add(new ErrorCode("w", 15));
             }
 
-            return age ?? -1;
+            return value ?? -1;
         }
 
         private int ParseFreiwilligkeit(Falldaten fall, Result result)
@@ -3569,8 +3564,7 @@ namespace splg
 
             try
             {
-                int i = int.Parse(value);
-                return i;
+                return int.Parse(value);
             }
             catch(Exception ex)
             {
