@@ -143,12 +143,12 @@ public class Program
             var el = input[i];
             if (el == "output")
             {
-                output = new string(input[++i]);
+                output = input[++i];
                 continue;
             }
             if (el == "licfile")
             {
-                licFile = new string(input[++i]);
+                licFile = input[++i];
                 // The grouper only exists from this point on, so "deffile" and "slfile" given
                 // before "licfile" are dropped silently by the null-conditional calls below.
                 grouper = Grouper.Create(licFile);
@@ -156,13 +156,13 @@ public class Program
             }
             if (el == "deffile")
             {
-                defFile = new String(input[++i]);
+                defFile = input[++i];
                 grouper?.SetDefdir(defFile);
                 continue;
             }
             if (el == "slfile")
             {
-                slFile = new String(input[++i]);
+                slFile = input[++i];
                 grouper?.SetSldir(slFile);
                 continue;
             }
@@ -255,7 +255,7 @@ public class Program
                 var zusatz = "";
                 if (parts.Length > 2)
                     zusatz = parts[2];
-                AddD(falldaten, code, seitigkeit, zusatz);
+                AddDiagnose(falldaten, code, seitigkeit, zusatz);
                 continue;
             }
             if (el == "behandlung")
@@ -272,7 +272,7 @@ public class Program
                 var ambext = "";
                 if (parts.Length > 3)
                     ambext = parts[3];
-                AddB(falldaten, code, seitigkeit, beginn, ambext);
+                AddBehandlung(falldaten, code, seitigkeit, beginn, ambext);
                 continue;
             }
             if (el == "op")
@@ -495,7 +495,7 @@ public class Program
         }
     }
 
-    static void AddD(Falldaten falldaten, string code, string seitigkeit,
+    static void AddDiagnose(Falldaten falldaten, string code, string seitigkeit,
         string zusatz)
     {
         var d = new FalldatenDiagnose();
@@ -505,7 +505,7 @@ public class Program
         falldaten.diagnosen.Add(d);
     }
 
-    static void AddB(Falldaten falldaten, string code, string seitigkeit,
+    static void AddBehandlung(Falldaten falldaten, string code, string seitigkeit,
         string beginn, string ambext)
     {
         var b = new FalldatenBehandlung();
